@@ -9,6 +9,7 @@ wait_for() { for i in $(seq 100); do eval "$1" && return 0; sleep 0.2; done; ret
 lines() { [ "$(wc -l < "$EDGE_LOG" 2>/dev/null)" = "$1" ]; }
 menu() { xdotool mousemove 1011 13 click 3 sleep 1 mousemove 1000 $1 click 1; }
 no_server() { ! pgrep -f "web/server.mjs" > /dev/null; }
+health() { port=$1; shift; curl -s -o /dev/null -w '%{http_code}' "$@" http://127.0.0.1:$port/__desktop_health; }
 # A node.exe that only records that it was started, for the tests where no server may start.
 printf '#!/bin/sh\ntouch %s/ran\n' "$tmp" > "$tmp/node.exe" && chmod +x "$tmp/node.exe"
 
@@ -22,7 +23,7 @@ wait_for "lines 1" && node=$(pgrep -P $launcher)
 profile=$repo/stubs/LandaVan/BrowserProfile
 check "start opens the first window" "[ \"\$(cat $EDGE_LOG)\" = '--no-first-run --user-data-dir=$profile --app=http://127.0.0.1:4450/' ] && [ -d $profile ]"
 probe=$(tr '\0' '\n' < /proc/$node/environ | sed -n 's/^BRIVATRO_DESKTOP_PROBE=//p')
-check "start's server answers its probe" "[ \$(curl -s -o /dev/null -w '%{http_code}' -H 'X-Brivatro-Desktop-Probe: $probe' http://127.0.0.1:4450/__desktop_health) = 204 ] && ! grep -q NODE_OPTIONS /proc/$node/environ"
+check "start's server answers its probe" "[ \$(health 4450 -H 'X-Brivatro-Desktop-Probe: $probe') = 204 ] && ! grep -q NODE_OPTIONS /proc/$node/environ"
 # 2. Open another window: the menu's first item, then a double-click on the icon.
 sleep 1; menu 27; wait_for "lines 2"; xdotool mousemove 1011 13 click --repeat 2 1
 check "menu and double-click open windows" "wait_for 'lines 3'"
@@ -51,8 +52,8 @@ check "no Edge exits 1 before any server starts" "! PATH=$tmp:\$PATH XDG_DATA_HO
 node -e 'require("http").createServer((q, s) => s.end("ok")).listen(4450, "127.0.0.1")' & busy=$!
 sleep 1; check "a busy port exits 1" "! mono $exe --smoke-test"; kill $busy
 BRIVATRO_PORT=4451 BRIVATRO_DESKTOP_PROBE=right node web/server.mjs & server=$!
-sleep 1; health() { curl -s -o /dev/null -w '%{http_code}' "$@" http://127.0.0.1:4451/__desktop_health; }
-check "the server gives 204 to its probe alone" "[ \$(health -H 'X-Brivatro-Desktop-Probe: right') = 204 ] && [ \$(health -H 'X-Brivatro-Desktop-Probe: wrong') != 204 ] && [ \$(health) != 204 ]"
+sleep 1
+check "the server gives 204 to its probe alone" "[ \$(health 4451 -H 'X-Brivatro-Desktop-Probe: right') = 204 ] && [ \$(health 4451 -H 'X-Brivatro-Desktop-Probe: wrong') != 204 ] && [ \$(health 4451) != 204 ]"
 kill $server $trayer $xvfb; rm -rf "$tmp"
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]
