@@ -106,7 +106,7 @@ internal static class Launcher {
     }
 
     private static void OpenWindow() {
-        Process.Start(new ProcessStartInfo(edge, "--no-first-run --user-data-dir=" + Quote(profile) + " --app=" + Address) { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(edge, "--no-first-run --user-data-dir=" + Quote(profile) + " --app=" + Address) { UseShellExecute = false }).Dispose();
     }
 
     private static void WaitForServer(string probe) {
