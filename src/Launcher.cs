@@ -114,7 +114,7 @@ internal static class Launcher {
         // about 19.5 s at most. The loop stops early if node exits.
         for (var attempt = 0; attempt < 30 && !server.HasExited; attempt++) {
             try {
-                var request = (HttpWebRequest)WebRequest.Create(Address + "__desktop_health");
+                var request = WebRequest.Create(Address + "__desktop_health");
                 // Without a proxy, the loopback request goes straight to the local server.
                 request.Proxy = null;
                 request.Timeout = 500;
